@@ -1,0 +1,10 @@
+INSERT INTO Notification_消息模板表 VALUES (1, 'SMS_001', 'name:data0,time:data1|data2', 'name|time');
+INSERT INTO Notification_消息配置表 VALUES (1, '工单通知', '维修组', '短信推送', 1, 0, '', '');
+INSERT INTO Notification_消息配置表 VALUES (2, '空组通知', '空组', '平台弹框', 0, 0, '', '');
+INSERT INTO Notification_消息配置表 VALUES (3, '邮件通知', '维修组', '邮件推送', 0, 0, '', '');
+INSERT INTO Notification_消息配置表 VALUES (4, '无模板短信', '维修组', '短信推送', 0, 0, '', '');
+INSERT INTO FLOW_GROUPS VALUES (1, '维修组');
+INSERT INTO FLOW_GROUPS VALUES (2, '空组');
+INSERT INTO FLOW_USER_ROLE VALUES ('u1', 1);
+INSERT INTO FLOW_USER_ROLE VALUES ('u2', 1);
+INSERT INTO CIV_门户_企业信息表 VALUES ('S_MAIN', '总站企业', '1');
