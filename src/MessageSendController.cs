@@ -33,7 +33,7 @@ namespace MessageSendApiServices
                 //获取siteCode对应连接字符串
                 string siteCode = modelObject.siteCode.ToString();
                 string tmpConnectionString = "";
-                tmpConnectionString = items.Find(x => x.SiteCode == siteCode.ToString()).ConnectionString;
+                tmpConnectionString = items.Find(x => x.SiteCode == siteCode.ToString())?.ConnectionString;
                 if (string.IsNullOrEmpty(tmpConnectionString))
                 {
                     jo.Add("statusCode", "-1");

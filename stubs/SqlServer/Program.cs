@@ -18,8 +18,9 @@ listener.Start();
 Console.WriteLine($"SQL Server stand-in on 127.0.0.1,{port}, databases in {dataFolder}");
 while (true)
 {
-    var client = await listener.AcceptTcpClientAsync();
-    _ = Task.Run(() => new TdsSession(client, dataFolder).Run());
+    var client = listener.AcceptTcpClient();
+    // A thread a connection: pooled connections stay open and idle.
+    new Thread(new TdsSession(client, dataFolder).Run) { IsBackground = true }.Start();
 }
 
 class TdsSession(TcpClient client, string dataFolder)
@@ -53,7 +54,7 @@ class TdsSession(TcpClient client, string dataFolder)
                 else if (type == Attention) Send(Done(new Tokens(), DoneAttention, 0));
             }
         }
-        catch (IOException) { }
+        catch (Exception) { }
         finally
         {
             db?.Dispose();
@@ -130,8 +131,8 @@ class TdsSession(TcpClient client, string dataFolder)
             return false;
         }
         // The catalogue views that the given SQL reads, over this database's own tables.
-        Execute("CREATE TEMP VIEW sysobjects AS SELECT rowid AS id, name FROM main.sqlite_master WHERE type = 'table';" +
-                "CREATE TEMP VIEW syscolumns AS SELECT o.rowid AS id, c.name AS name FROM main.sqlite_master o, " +
+        Execute("CREATE TEMP VIEW IF NOT EXISTS sysobjects AS SELECT rowid AS id, name FROM main.sqlite_master WHERE type = 'table';" +
+                "CREATE TEMP VIEW IF NOT EXISTS syscolumns AS SELECT o.rowid AS id, c.name AS name FROM main.sqlite_master o, " +
                 "pragma_table_info(o.name) c WHERE o.type = 'table';");
 
         // LOGINACK: interface 1 (T-SQL), TDS 7.4, program name, program version.
