@@ -6,6 +6,7 @@ run=$(mktemp -d)
 dotnet build "$top/src" -nologo -v q
 dotnet build "$top/tests" -nologo -v q
 cp -r "$top/src" "$run/www"
+rm -f "$run/www/Message.config"
 export WEBROOT=$run/www RUN=$run DATA=$run/data PORT=8091 SQL_PORT=14331 FCGI_PORT=9091
 export SERVICE_URL=http://127.0.0.1:$PORT/ SQL_SERVER=127.0.0.1,$SQL_PORT
 "$top/host/start.sh" > "$run/start.log" 2>&1 &
