@@ -106,6 +106,12 @@ namespace MessageSendApiServices
 
 
 
+                if (tmpDt.Rows.Count < 1)
+                {
+                    jo.Add("statusCode", "-1");
+                    jo.Add("errMsg", "推送方案未找到对应配置，请检查");
+                    return JsonConvert.SerializeObject(jo);
+                }
                 string tmpMsgWay = tmpDt.Rows[0]["推送方式"].ToString();
                 if (string.IsNullOrEmpty(tmpMsgWay))
                 {
@@ -119,13 +125,13 @@ namespace MessageSendApiServices
                     jo.Add("errMsg", "推送方式内容错误(平台弹框/短信推送/公众号推送)");
                     return JsonConvert.SerializeObject(jo);
                 }
-                if (tmpMsgWay.Contains("短信推送") && int.Parse(tmpDt.Rows[0]["短信模板ID"].ToString()) == 0)
+                if (tmpMsgWay.Contains("短信推送") && (tmpDt.Rows[0]["短信模板ID"] == DBNull.Value || int.Parse(tmpDt.Rows[0]["短信模板ID"].ToString()) == 0))
                 {
                     jo.Add("statusCode", "-1");
                     jo.Add("errMsg", "推送方式包含短信推送，短信模板ID不能为0或者为NULL");
                     return JsonConvert.SerializeObject(jo);
                 }
-                if (tmpMsgWay.Contains("公众号推送") && int.Parse(tmpDt.Rows[0]["公众号模板ID"].ToString()) == 0)
+                if (tmpMsgWay.Contains("公众号推送") && (tmpDt.Rows[0]["公众号模板ID"] == DBNull.Value || int.Parse(tmpDt.Rows[0]["公众号模板ID"].ToString()) == 0))
                 {
                     jo.Add("statusCode", "-1");
                     jo.Add("errMsg", "推送方式包含公众号推送，公众号模板ID不能为0或者为NULL");
@@ -276,6 +282,12 @@ namespace MessageSendApiServices
                                 return JsonConvert.SerializeObject(jo);
                             }
 
+                        }
+                        else
+                        {
+                            jo.Add("statusCode", "-1");
+                            jo.Add("errMsg", "云模式下，总域数据库连接失败");
+                            return JsonConvert.SerializeObject(jo);
                         }
                     }
                     List<ItemSettings> mMessageCon = messageSetting.MessageCon.Items;

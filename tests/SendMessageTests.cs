@@ -69,6 +69,8 @@ namespace MessageSendApiServices.Tests
             Assert.Equal("消息等级只能为(1、2、3)", Send(siteCode, "工单通知", "u1", "4", "a\nb\nc"));
             Assert.Equal("推送方式内容错误(平台弹框/短信推送/公众号推送)", Send(siteCode, "邮件通知", "u1", "1", "a"));
             Assert.Equal("推送方式包含短信推送，短信模板ID不能为0或者为NULL", Send(siteCode, "无模板短信", "u1", "1", "a"));
+            Assert.Equal("推送方式包含短信推送，短信模板ID不能为0或者为NULL", Send(siteCode, "空模板短信", "u1", "1", "a"));
+            Assert.Equal("推送方案未找到对应配置，请检查", Send(siteCode, "没有的方案", "u1", "1", "a"));
             Assert.Equal("siteCode未找到对应数据库链接，请检查", Send("NO_SUCH_SITE", "工单通知", "u1", "1", "a"));
             Assert.Equal("推送方案名称不能为空", Send(siteCode, "", "u1", "1", "a"));
         }
