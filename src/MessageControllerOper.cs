@@ -35,18 +35,18 @@ namespace MessageSendApiServices
 
                 string GZHAnalysis = "";
                 string SMAnalysis = "";
-                // Only the first matching channel is checked, in the order SMS, then official
-                // account, then popup. Popup skips validation entirely.
+                // SMS and official account are both checked when both are chosen. Popup alone
+                // skips validation entirely.
                 if (infoDistribution.Contains("短信推送"))
                 {
                     SMAnalysis = dt.Rows[0]["短信模板解析规则"].ToString();
                 }
-                else if (infoDistribution.Contains("公众号推送"))
+                if (infoDistribution.Contains("公众号推送"))
                 {
                     GZHAnalysis = dt.Rows[0]["公众号模板解析规则"].ToString();
 
                 }
-                else if (infoDistribution.Contains("平台弹框"))
+                else if (infoDistribution.Contains("平台弹框") && !infoDistribution.Contains("短信推送"))
                 {
                     return true;
                 }
@@ -113,9 +113,8 @@ namespace MessageSendApiServices
                         }
                     }
                 }
-                // Max throws when no "dataN" token was found. That happens when neither rule was
-                // loaded or no rule contains a marker.
-                int maxValue = lIndexMark.Max();
+                // A rule without any "dataN" token needs no particular line, so 0 is taken then.
+                int maxValue = lIndexMark.DefaultIfEmpty(0).Max();
                 // With a highest index of 3, the content needs at least four lines. Extra lines
                 // are allowed.
                 if (maxValue > contentArr.Length - 1)
@@ -210,9 +209,12 @@ namespace MessageSendApiServices
             bool testConnectSuccessful = dbAccessService.TestConnection(out message);
             if(testConnectSuccessful)
             {
-                // A failed connection test makes this method do nothing, and the caller is not
-                // told.
                 dbAccessService.ExecuteSqlNonQuery(sql);
+            }
+            else
+            {
+                // A failed connection test throws, so the caller does not report success.
+                throw new Exception(message);
             }
         }
 

@@ -45,7 +45,9 @@ namespace MessageSendApiServices.Tests
         [Fact]
         public void ChecksTheContentAgainstTheTemplate()
         {
-            Assert.Equal("消息内容与模板不匹配", Send(Site(out _), "工单通知", "u1", "1", "张三\n10点"));
+            string siteCode = Site(out _);
+            Assert.Equal("消息内容与模板不匹配", Send(siteCode, "工单通知", "u1", "1", "张三\n10点"));
+            Assert.Equal("添加成功", Send(siteCode, "固定短信", "u1", "1", "x"));
 
             string jsonSite = Site(out string db, "INSERT INTO 配置_系统信息表 VALUES ('消息解析规则版本', '2.0')");
             Assert.Equal("添加成功", Send(jsonSite, "工单通知", "u1", "1", "{\"name\":\"张三\",\"time\":\"10点\"}"));

@@ -8,4 +8,6 @@ INSERT INTO FLOW_GROUPS VALUES (2, '空组');
 INSERT INTO FLOW_USER_ROLE VALUES ('u1', 1);
 INSERT INTO FLOW_USER_ROLE VALUES ('u2', 1);
 INSERT INTO CIV_门户_企业信息表 VALUES ('S_MAIN', '总站企业', '1');
+INSERT INTO Notification_消息模板表 VALUES (2, 'SMS_002', 'name:张三', '');
 INSERT INTO Notification_消息配置表 VALUES (5, '空模板短信', '维修组', '短信推送', NULL, NULL, '', '');
+INSERT INTO Notification_消息配置表 VALUES (6, '固定短信', '维修组', '短信推送', 2, 0, '', '');
