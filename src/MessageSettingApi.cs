@@ -32,8 +32,8 @@ namespace MessageSendApiServices
             var filePath = HostingEnvironment.MapPath("~/Message.config");
             string content;
 
-            // Any read failure, such as a missing file, yields an empty configuration instead of
-            // an exception.
+            // A missing file yields an empty configuration; any other read failure throws, so a
+            // later save cannot overwrite the real file.
             try
             {
                 using (var reader = new StreamReader(filePath, Encoding.UTF8))
@@ -41,7 +41,7 @@ namespace MessageSendApiServices
                     content = reader.ReadToEnd();
                 }
             }
-            catch
+            catch (FileNotFoundException)
             {
                 //无文件
                 return reVal;
@@ -103,7 +103,7 @@ namespace MessageSendApiServices
 
                 int count = 0;
                 // Up to 10 attempts one second apart, for example while the file is held open
-                // elsewhere; if all fail, nothing is written and no error is raised.
+                // elsewhere; if all fail, the last error is raised.
                 while (count++<10)
                 {
                     try
@@ -117,6 +117,7 @@ namespace MessageSendApiServices
                     }
                     catch
                     {
+                        if (count >= 10) throw;
                         Thread.Sleep(1000);
                     }
 
