@@ -126,8 +126,7 @@ namespace MessageSendApiServices
             {
                 // The cast to JObject requires the body to be a JSON object, not an array or a
                 // scalar.
-                var data = JsonConvert.DeserializeObject(infoContent);
-                var objJson = (Newtonsoft.Json.Linq.JObject)data;
+                var objJson = (Newtonsoft.Json.Linq.JObject)JsonConvert.DeserializeObject(infoContent);
 
                 string sql = @"select m.解析参数 as 公众号模板解析规则, n.解析参数 as 短信模板解析规则 from Notification_消息配置表 p left join Notification_消息模板表 m on p.公众号模板ID=m.ID left join Notification_消息模板表 n on p.短信模板ID=n.ID where p.ID={0}";
                 DataTable dt = ExecQueryDataTable(string.Format(sql, MessTypeId), connectStr);
@@ -170,9 +169,8 @@ namespace MessageSendApiServices
         /// <param name="sql"></param>
         public DataTable ExecQueryDataTable(string sql, string connectStr)
         {
-            string connectionString = connectStr;
             DbService dbAccessService = new DbService();
-            dbAccessService.ConnectionString = connectionString;
+            dbAccessService.ConnectionString = connectStr;
             // The pool sizes and timeout are set again on every call, because each call builds its
             // own DbService.
             dbAccessService.MinPoolSize = 8;
@@ -199,9 +197,8 @@ namespace MessageSendApiServices
         /// <param name="sql"></param>
         public void ExecQueryNoneData(string sql, string connectStr)
         {
-            string connectionString = connectStr;
             DbService dbAccessService = new DbService();
-            dbAccessService.ConnectionString = connectionString;
+            dbAccessService.ConnectionString = connectStr;
             dbAccessService.MinPoolSize = 8;
             dbAccessService.MaxPoolSize = 512;
             dbAccessService.ConnectionTimeout = 120;

@@ -32,8 +32,7 @@ namespace MessageSendApiServices
                 List<ItemSettings> items = messageSetting.MessageCon.Items;
                 //获取siteCode对应连接字符串
                 string siteCode = modelObject.siteCode.ToString();
-                string tmpConnectionString = "";
-                tmpConnectionString = items.Find(x => x.SiteCode == siteCode.ToString())?.ConnectionString;
+                string tmpConnectionString = items.Find(x => x.SiteCode == siteCode)?.ConnectionString;
                 if (string.IsNullOrEmpty(tmpConnectionString))
                 {
                     jo.Add("statusCode", "-1");
@@ -45,7 +44,6 @@ namespace MessageSendApiServices
                 string tmpToUsers = modelObject.tousers.ToString();
                 string tmpInfoLevelText = modelObject.infoLevel.ToString();
                 string tmpInfoContent = modelObject.infoContent.ToString();
-                System.Data.DataTable tmpDt = new System.Data.DataTable();
                 if (string.IsNullOrEmpty(tmpSchemeName))
                 {
                     jo.Add("statusCode", "-1");
@@ -54,7 +52,7 @@ namespace MessageSendApiServices
                 }
                 string strSql = "select ISNULL(推送组,'') as 推送组,ID ,推送方式 ,短信模板ID,公众号模板ID  from  Notification_消息配置表 where 消息类型='{0}' ";
                 strSql = string.Format(strSql, EscapeSql(tmpSchemeName));
-                tmpDt = op.ExecQueryDataTable(strSql, tmpConnectionString);
+                DataTable tmpDt = op.ExecQueryDataTable(strSql, tmpConnectionString);
 
 
                 if (string.IsNullOrEmpty(tmpToUsers))
@@ -68,7 +66,7 @@ namespace MessageSendApiServices
                                     select 机构ID from FLOW_GROUPS where 名称='{0}' ) a on FLOW_USER_ROLE.机构ID=a.机构ID";
 
                         strSql = string.Format(strSql, EscapeSql(tmpGroup));
-                        System.Data.DataTable dt = op.ExecQueryDataTable(strSql, tmpConnectionString);
+                        DataTable dt = op.ExecQueryDataTable(strSql, tmpConnectionString);
                         if (dt.Rows.Count > 0)
                         {
                             List<string> tmpUsers = new List<string>();
@@ -140,7 +138,7 @@ namespace MessageSendApiServices
                 //消息解析规则版本
                 string tmpMsgRuleVersion = "";
                 strSql = @"SELECT* FROM syscolumns INNER JOIN sysobjects ON sysobjects.id = syscolumns.id WHERE syscolumns.name = 'SiteCode' AND sysobjects.name = '配置_系统信息表' ";
-                System.Data.DataTable tmpVersionDt = op.ExecQueryDataTable(strSql, tmpConnectionString);
+                DataTable tmpVersionDt = op.ExecQueryDataTable(strSql, tmpConnectionString);
                 if (tmpVersionDt.Rows.Count > 0)
                 {
                     tmpMsgRuleVersion = "1.0";
@@ -290,13 +288,12 @@ namespace MessageSendApiServices
                             return JsonConvert.SerializeObject(jo);
                         }
                     }
-                    List<ItemSettings> mMessageCon = messageSetting.MessageCon.Items;
                     ItemSettings item = new ItemSettings();
                     item.ProjectName = tmpSiteCode;
                     item.DataBaseName = tmpServerIP + "/" + tmpDataBase;
                     item.ConnectionString = tmpConn;
                     item.SiteCode = tmpSiteCode;
-                    mMessageCon.Add(item);
+                    items.Add(item);
 
                     messageSetting.Save();
 
