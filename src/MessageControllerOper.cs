@@ -20,7 +20,7 @@ namespace MessageSendApiServices
         /// <returns></returns>
         public bool ValidateInfoContent(string infoContent, int MessTypeId, string version, string connectStr, string infoDistribution)
         {
-            bool flag = true;
+            bool isValid = true;
             if (version == "1.0")
             {
                 // Each line of a version "1.0" body is one positional value, and "dataN" in a
@@ -119,7 +119,7 @@ namespace MessageSendApiServices
                 // are allowed.
                 if (maxValue > contentArr.Length - 1)
                 {
-                    flag = false;
+                    isValid = false;
                 }
             }
             else
@@ -140,12 +140,12 @@ namespace MessageSendApiServices
                 {
                     for (int j = 0; j < arrSM.Length; j++)
                     {
-                        // Every missing key clears the flag, and the loop does not stop at the
+                        // Every missing key clears isValid, and the loop does not stop at the
                         // first miss. Unlike version "1.0", both channels can be checked for one
                         // message.
                         if(!objJson.TryGetValue(arrSM[j], out jtoken))
                         {
-                            flag = false;
+                            isValid = false;
                         }
                     }
                 }
@@ -155,12 +155,12 @@ namespace MessageSendApiServices
                     {
                         if (!objJson.TryGetValue(arrGZH[i], out jtoken))
                         {
-                            flag = false;
+                            isValid = false;
                         }
                     }
                 }
             }
-            return flag;
+            return isValid;
         }
 
         /// <summary>

@@ -192,7 +192,7 @@ namespace MessageSendApiServices
                 string tmpSiteCode = modelObject.siteCode.ToString();
                 string tmpServerIP = modelObject.serverIP.ToString();
                 string tmpUserName = modelObject.userName.ToString();
-                string tmpPassWard = modelObject.passWord.ToString();
+                string tmpPassWord = modelObject.passWord.ToString();
                 string tmpDataBase = modelObject.dataBase.ToString();
 
                 if (string.IsNullOrEmpty(tmpSiteCode))
@@ -228,7 +228,7 @@ namespace MessageSendApiServices
                     return JsonConvert.SerializeObject(jo);
                 }
 
-                if (string.IsNullOrEmpty(tmpPassWard))
+                if (string.IsNullOrEmpty(tmpPassWord))
                 {
                     jo.Add("statusCode", "-1");
                     jo.Add("errMsg", "passWord不能为空");
@@ -246,7 +246,7 @@ namespace MessageSendApiServices
                 tmpConnBuilder.DataSource = tmpServerIP;
                 tmpConnBuilder.InitialCatalog = tmpDataBase;
                 tmpConnBuilder.UserID = tmpUserName;
-                tmpConnBuilder.Password = tmpPassWard;
+                tmpConnBuilder.Password = tmpPassWord;
                 string tmpConn = tmpConnBuilder.ConnectionString;
 
                 //连接对象

@@ -47,9 +47,9 @@ namespace MessageSendApiServices
                 return reVal;
             }
 
-            var rootJasonObj = JsonObject.Parse(content);
+            var rootJsonObj = JsonObject.Parse(content);
 
-            var messageConnJ = rootJasonObj["MessageConn"];
+            var messageConnJ = rootJsonObj["MessageConn"];
             // A missing or non-array Items leaves the item list empty; entries are added in file
             // order, without checking for duplicates.
             if (messageConnJ.HasProperty("Items"))

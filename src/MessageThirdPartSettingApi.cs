@@ -40,9 +40,9 @@ namespace MessageSendApiServices
             }
 
 
-            var rootJasonObj = JsonObject.Parse(content);
+            var rootJsonObj = JsonObject.Parse(content);
             //阿里云短信设置
-            var aliYunMsg = rootJasonObj["AliYunMessage"];
+            var aliYunMsg = rootJsonObj["AliYunMessage"];
             // Each value is copied only when its key is present, so an absent key keeps the
             // default rather than setting null.
             if (aliYunMsg.HasProperty("SignName")) reVal.AliYunMessage.SignName = (string) aliYunMsg["SignName"];
@@ -50,22 +50,22 @@ namespace MessageSendApiServices
             if (aliYunMsg.HasProperty("AppSecret")) reVal.AliYunMessage.AppSecret = (string) aliYunMsg["AppSecret"];
 
             //微信设置
-            var wechart = rootJasonObj["Wechat"];
+            var wechart = rootJsonObj["Wechat"];
             if (wechart.HasProperty("AppID")) reVal.WechartSetting.AppID = (string) wechart["AppID"];
 
             //埃莫设置
-            var emq = rootJasonObj["Mqtt"];
+            var emq = rootJsonObj["Mqtt"];
             // Port is read as a string; no numeric check is made here.
             if (emq.HasProperty("Port")) reVal.emqSeeting.Port = (string) emq["Port"];
             if (emq.HasProperty("IP")) reVal.emqSeeting.IP= (string)emq["IP"];
 
             //界面service
-            var inteface = rootJasonObj["InterfacePort"];
+            var interfacePort = rootJsonObj["InterfacePort"];
             // This section's key is InterfacePort, although the property holding it is
             // interfaceMsgSeeting.
-            if (inteface.HasProperty("Port")) reVal.interfaceMsgSeeting.Port = (string) inteface["Port"];
+            if (interfacePort.HasProperty("Port")) reVal.interfaceMsgSeeting.Port = (string) interfacePort["Port"];
 
-            var platformSet = rootJasonObj["PlatForm"];
+            var platformSet = rootJsonObj["PlatForm"];
             if (platformSet.HasProperty("CloudPlatform")) reVal.PlatFormSetting.CloudPlatform = (string) platformSet["CloudPlatform"];
             // These keys are camel-case in the file and must match exactly.
             if (platformSet.HasProperty("companyNames")) reVal.PlatFormSetting.companyNames = (string)platformSet["companyNames"];
